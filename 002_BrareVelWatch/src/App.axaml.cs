@@ -5,7 +5,7 @@ using BrareVel.Watch.Views;
 
 namespace BrareVel.Watch;
 
-public sealed class App : Application
+public sealed class App : Avalonia.Application
 {
     /// <summary>
     /// Loads App.axaml, which applies the Fluent theme in its dark variant.

@@ -7,7 +7,6 @@ using System.Text.Json;
 using Avalonia.Media;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
-using BrareVel.Application.Abstractions;
 using BrareVel.Application.DTOs;
 using BrareVel.Watch.Services;
 using LiveChartsCore;

@@ -10,14 +10,6 @@ namespace BrareVel.Watch.Views;
 
 public sealed partial class MainWindow : Window
 {
-    public MainWindow()
-    {
-        InitializeComponent();
-        // The row buttons reach this view model through the window's DataContext, so it must be
-        // set on the window itself.
-        DataContext = new MainWindowViewModel();
-    }
-
     /// <summary>
     /// Builds one profile row in code. Every binding path is a plain string resolved against the
     /// row's DataContext, so a misspelled name leaves that cell blank at runtime instead of failing

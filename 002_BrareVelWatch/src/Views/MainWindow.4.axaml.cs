@@ -16,10 +16,8 @@ using LiveChartsCore.Measure;
 using LiveChartsCore.SkiaSharpView;
 using LiveChartsCore.SkiaSharpView.Painting;
 using LiveChartsCore.SkiaSharpView.SKCharts;
-using BrareVel.Watch.Theme;
 using CommunityToolkit.Mvvm.ComponentModel;
 using SkiaSharp;
-using BrareVel.Application.Saas;
 using BrareVel.Watch.Services;
 using BrareVel.Watch.ViewModels;
 
@@ -27,11 +25,6 @@ namespace BrareVel.Watch.Views;
 
 public sealed partial class MainWindow : Window
 {
-    public MainWindow()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds a fresh row each call, since an Avalonia control can have only one parent. All
     /// bindings have no source, so they resolve against the row's DataContext.

@@ -24,6 +24,9 @@ public sealed partial class MainWindow : Window
 		Opened += OnOpened;
 		DataContextChanged += OnDataContextChanged;
 		Closed += OnClosed;
+		// The row buttons reach this view model through the window's DataContext, so it must be
+		// set on the window itself.
+		DataContext = new MainViewModel();
 	}
 
 	private void InitializeComponent()
