@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.Mvc;
 using BrareVel.Api.Models;
 using BrareVel.Application.Features.AdsPower.Queries;
 using BrareVel.Application.Features.Discovery.Commands;
-using BrareVel.Application.Features.Discovery.Queries;
 using BrareVel.Infrastructure.AdsPower;
 
 namespace BrareVel.Api.Controllers;

@@ -1,5 +1,5 @@
 using Microsoft.AspNetCore.Mvc;
-using BrareVel.Domain.Interfaces;
+using BrareVel.Infrastructure.AdsPower;
 using BrareVel.Application.Interfaces;
 using BrareVel.Domain.Entities;
 
@@ -51,7 +51,7 @@ public class StatusController : ControllerBase
         {
             // The probe always goes through the AdsPower client. Only the names and labels in the
             // response follow the configured provider.
-            var profiles = await _adsPower.ListProfilesAsync();
+            var profiles = await _adsPower.GetBrowserProfilesAsync(ct: ct);
             browserProviderReachable = true;
             browserProviderMessage = $"Connected — {profiles.Count} profile(s) available";
         }
@@ -126,12 +126,12 @@ public class StatusController : ControllerBase
         var sw = System.Diagnostics.Stopwatch.StartNew();
         try
         {
-            var profiles = await _adsPower.ListProfilesAsync();
+            var profiles = await _adsPower.GetBrowserProfilesAsync(ct: ct);
             sw.Stop();
             return Ok(new AdsPowerDetailedStatus(
-                Connected:     true,
+                Reachable:     true,
                 Message:       "Connected",
-                LatencyMs:     sw.ElapsedMilliseconds,
+                ResponseTimeMs: sw.ElapsedMilliseconds,
                 ProfileCount:  profiles.Count,
                 Profiles:      profiles.Select(p => new ProfileBrief(
                                    p.UserId, p.Name, p.GroupName)).ToList()));
@@ -140,11 +140,11 @@ public class StatusController : ControllerBase
         {
             sw.Stop();
             _logger.LogWarning(ex, "Detailed provider status probe failed.");
-            // This still returns 200, so callers must read Connected rather than the HTTP status.
+            // This still returns 200, so callers must read Reachable rather than the HTTP status.
             return Ok(new AdsPowerDetailedStatus(
-                Connected:    false,
+                Reachable:    false,
                 Message:      "Unavailable",
-                LatencyMs:    sw.ElapsedMilliseconds,
+                ResponseTimeMs: sw.ElapsedMilliseconds,
                 ProfileCount: 0,
                 Profiles:     new List<ProfileBrief>()));
         }

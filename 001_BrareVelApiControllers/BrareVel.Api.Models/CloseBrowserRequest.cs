@@ -1,0 +1,3 @@
+namespace BrareVel.Api.Models;
+
+public sealed record CloseBrowserRequest(string? UserId);

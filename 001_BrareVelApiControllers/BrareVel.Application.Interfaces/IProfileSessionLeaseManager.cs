@@ -1,0 +1,6 @@
+namespace BrareVel.Application.Interfaces;
+
+public interface IProfileSessionLeaseManager
+{
+    IReadOnlyCollection<string> GetInUseProfileIds();
+}

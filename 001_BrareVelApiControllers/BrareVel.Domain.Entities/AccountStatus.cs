@@ -1,0 +1,9 @@
+namespace BrareVel.Domain.Entities;
+
+public enum AccountStatus
+{
+    Active,
+    Cooling,
+    Quarantined,
+    Banned
+}

@@ -1,0 +1,3 @@
+namespace BrareVel.Infrastructure.AdsPower;
+
+public sealed record AdsPowerGroup(string GroupId, string GroupName);
