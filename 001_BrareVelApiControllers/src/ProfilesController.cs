@@ -156,7 +156,8 @@ public class ProfilesController : ControllerBase
             return false;
 
         // Trimmed and case-insensitive, so " pause " and "Pause" parse alike.
-        return Enum.TryParse(raw.Trim(), ignoreCase: true, out action);
+        // Enum.TryParse also takes any number; one that names no action is refused.
+        return Enum.TryParse(raw.Trim(), ignoreCase: true, out action) && Enum.IsDefined(action);
     }
 
     /// <summary>
