@@ -31,6 +31,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 {
     public MainViewModel()
     {
+        _allLogLines = [];
+        _recentJobLogLines = [];
         _logPresentation = new LogPresentationService();
         _scriptResultInterpreter = new ScriptResultInterpreter();
         _desktopIntegrationService = new DesktopIntegrationService();

@@ -575,6 +575,99 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             "#4caf7d");
     }
 
+    /// <summary>
+    /// UpdateDoctor calls this on every pass, so it never blocks: a probe older than a minute is
+    /// redone in the background and UpdateDoctor runs again when it lands. Until the first result
+    /// an Info placeholder stands in, so the probe is never null after this call.
+    /// </summary>
+    private void EnsureLinuxRuntimeProbeFresh()
+    {
+        if (!OperatingSystem.IsLinux())
+        {
+            _linuxRuntimeProbe = LinuxRuntimeProbe.NotApplicable;
+            return;
+        }
+
+        _linuxRuntimeProbe ??= LinuxRuntimeProbe.Info("Checking the Linux agent runtime...");
+        if (_linuxRuntimeProbeRefreshInFlight || DateTime.UtcNow - _linuxRuntimeProbeUpdatedUtc < TimeSpan.FromMinutes(1))
+        {
+            return;
+        }
+
+        _linuxRuntimeProbeRefreshInFlight = true;
+        _ = Task.Run(ProbeLinuxRuntime).ContinueWith(task => Dispatcher.UIThread.Post(() =>
+        {
+            _linuxRuntimeProbe = task.IsCompletedSuccessfully
+                ? task.Result
+                : LinuxRuntimeProbe.Warning("Linux runtime check failed: " + task.Exception?.GetBaseException().Message);
+            _linuxRuntimeProbeUpdatedUtc = DateTime.UtcNow;
+            _linuxRuntimeProbeRefreshInFlight = false;
+            UpdateDoctor();
+        }), TaskScheduler.Default);
+    }
+
+    /// <summary>
+    /// The watcher needs to read the agent's logs and live state. A missing log folder means the
+    /// agent is not installed or has not started; an unreadable one means this user is not in the
+    /// agent's group. Ownership other than the service account is only noted.
+    /// </summary>
+    private static LinuxRuntimeProbe ProbeLinuxRuntime()
+    {
+        const string logDirectory = "/var/log/brarevel-agent";
+        if (!Directory.Exists(logDirectory))
+        {
+            return LinuxRuntimeProbe.Warning($"{logDirectory} does not exist yet. Install or start the brarevel-agent service.");
+        }
+
+        try
+        {
+            _ = Directory.EnumerateFiles(logDirectory, "*.log").Any();
+            File.OpenRead(ResolveBestLiveStatePath()).Dispose();
+        }
+        catch (UnauthorizedAccessException)
+        {
+            return LinuxRuntimeProbe.Error(
+                $"This user cannot read the agent's files. Run: sudo usermod -aG {LinuxExpectedServiceGroup} $USER, then sign in again.");
+        }
+        catch (IOException)
+        {
+            // No live-state file yet: the agent has not written one, which the status shows.
+        }
+
+        var owner = ReadLinuxOwner(logDirectory);
+        return owner is not null && (owner.User != LinuxExpectedServiceUser || owner.Group != LinuxExpectedServiceGroup)
+            ? LinuxRuntimeProbe.Info($"{logDirectory} belongs to {owner.User}:{owner.Group}; the service account is {LinuxExpectedServiceUser}:{LinuxExpectedServiceGroup}.")
+            : LinuxRuntimeProbe.Info($"Agent logs are readable in {logDirectory}.");
+    }
+
+    private static LinuxServiceIdentity? ReadLinuxOwner(string path)
+    {
+        try
+        {
+            var startInfo = new ProcessStartInfo("stat") { RedirectStandardOutput = true, UseShellExecute = false };
+            startInfo.ArgumentList.Add("-c");
+            startInfo.ArgumentList.Add("%U %G");
+            startInfo.ArgumentList.Add(path);
+            using var process = Process.Start(startInfo);
+            var parts = process?.StandardOutput.ReadToEnd().Split(' ', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            process?.WaitForExit();
+            return parts is { Length: 2 } ? new LinuxServiceIdentity(parts[0], parts[1]) : null;
+        }
+        catch
+        {
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// Warnings and errors are reported by UpdateDoctor itself; an Info probe is added to the
+    /// other findings as a hint.
+    /// </summary>
+    private string BuildLinuxDoctorHint() =>
+        OperatingSystem.IsLinux() && _linuxRuntimeProbe?.Severity == LinuxRuntimeSeverity.Info
+            ? _linuxRuntimeProbe.Message
+            : string.Empty;
+
     private void SetDoctor(string summary, string details, string color)
     {
         DoctorSummary = summary;

@@ -7,6 +7,7 @@ using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
+using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.Controls.ApplicationLifetimes;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -76,7 +77,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 _liveJobsSource = jobs.ToList();
                 // Records when this copy of the live jobs was taken.
                 _liveJobSnapshotAtUtc = DateTime.UtcNow;
-                RenderJobDashboard();
+                RenderLiveJobs();
                 SetApiConnectionState(_lastApiStatus);
             }
             catch
@@ -84,6 +85,101 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 // ignore UI errors
             }
         });
+    }
+
+    /// <summary>
+    /// Draws the dashboard from _liveJobsSource: one row per job, the 24 hourly chart slots
+    /// (slot 23 is the hour up to now, as in _hourLabels), today's counts against yesterday's,
+    /// and the active-job banner. "Today" starts at UTC midnight, as in the log time ranges.
+    /// </summary>
+    private void RenderLiveJobs()
+    {
+        RecentJobs.Clear();
+        foreach (var job in _liveJobsSource)
+        {
+            var duration = job.Duration ?? _liveJobSnapshotAtUtc - NormalizeToUtc(job.StartedAt);
+            RecentJobs.Add(new JobRowVm
+            {
+                JobId = job.JobId,
+                ActionName = job.JobType,
+                // Every job the agent runs posts to Facebook groups.
+                Platform = "Facebook",
+                Duration = FormatDuration(duration < TimeSpan.Zero ? TimeSpan.Zero : duration),
+                Status = job.Status,
+                Heartbeat = job.LastProgressAt is { } lastProgressAt
+                    ? FormatDuration(TimeSpan.FromSeconds(Math.Max(0, Math.Round((_liveJobSnapshotAtUtc - NormalizeToUtc(lastProgressAt)).TotalSeconds)))) + " ago"
+                    : "--",
+                Details = BuildJobRowDetails(job)
+            });
+        }
+
+        var successPerHour = new int[24];
+        var failedPerHour = new int[24];
+        foreach (var job in _liveJobsSource)
+        {
+            var slot = 23 - (int)Math.Floor((_liveJobSnapshotAtUtc - NormalizeToUtc(job.StartedAt)).TotalHours);
+            if (slot is < 0 or > 23)
+                continue;
+            if (IsSucceededStatus(job.Status))
+                successPerHour[slot]++;
+            else if (IsFailedStatus(job.Status))
+                failedPerHour[slot]++;
+        }
+
+        for (var i = 0; i < 24; i++)
+        {
+            // Assigned only on change, so the chart animates just the slots that moved.
+            if (_successValues[i].Value != successPerHour[i])
+                _successValues[i].Value = successPerHour[i];
+            if (_failValues[i].Value != failedPerHour[i])
+                _failValues[i].Value = failedPerHour[i];
+        }
+
+        var todayUtc = _liveJobSnapshotAtUtc.Date;
+        var today = _liveJobsSource.Where(job => NormalizeToUtc(job.StartedAt) >= todayUtc).ToList();
+        // Log history reaches back 24 hours only, so yesterday counts just the part still held.
+        var yesterdayCount = _liveJobsSource.Count(job => NormalizeToUtc(job.StartedAt) is var startedUtc &&
+                                                          startedUtc >= todayUtc.AddDays(-1) && startedUtc < todayUtc);
+        var succeededToday = today.Count(job => IsSucceededStatus(job.Status));
+        var failedToday = today.Count(job => IsFailedStatus(job.Status));
+        var delta = today.Count - yesterdayCount;
+        JobsToday = today.Count.ToString(CultureInfo.InvariantCulture);
+        JobsTodayDelta = $"{(delta >= 0 ? "+" : string.Empty)}{delta} vs yesterday";
+        // Running jobs are left out of the rate until they finish. 2 of 3 finished gives "66%".
+        SuccessRate = succeededToday + failedToday == 0
+            ? "--"
+            : $"{succeededToday * 100 / (succeededToday + failedToday)}%";
+        FailedToday = failedToday.ToString(CultureInfo.InvariantCulture);
+        HasActiveJobs = _liveJobsSource.Any(job => IsStatus(job.Status, "Running"));
+        UpdateActiveJobBanner(_liveJobsSource);
+    }
+
+    private static bool IsSucceededStatus(string? status) =>
+        IsStatus(status, "Completed") || IsStatus(status, "PartialSuccess");
+
+    /// <summary>
+    /// An abandoned job counts as failed, as the abandon prompt tells the user.
+    /// </summary>
+    private static bool IsFailedStatus(string? status) =>
+        IsStatus(status, "Failed") || IsStatus(status, "Abandoned");
+
+    /// <summary>
+    /// The header pill after each job render: the source's own message, plus how many jobs run
+    /// while it is reachable. Before the first status it keeps its "connecting" text.
+    /// </summary>
+    private void SetApiConnectionState(AgentApiStatus? status)
+    {
+        if (status is null)
+            return;
+
+        var sourceText = !string.IsNullOrWhiteSpace(status.AgentMessage)
+            ? status.AgentMessage
+            : status.IsReachable
+                ? (OperatingSystem.IsLinux() ? "Live state online" : "Local API online")
+                : (OperatingSystem.IsLinux() ? "Live state unavailable" : "Local API optional (offline)");
+        var running = _liveJobsSource.Count(job => IsStatus(job.Status, "Running"));
+        AgentStatusText = status.IsReachable && running > 0 ? $"{sourceText} · {running} running" : sourceText;
+        AgentStatusColor = new SolidColorBrush(Color.Parse(status.IsReachable ? "#4caf7d" : "#f0a030"));
     }
 
     private static string BuildJobRowDetails(JobSummaryEntry job)

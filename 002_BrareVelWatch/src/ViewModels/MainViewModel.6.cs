@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using BrareVel.Application.DTOs;
@@ -507,5 +508,185 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 AppendHostLog("error", $"{actionName} monitor failed: {exception.Message}");
             }
         });
+    }
+
+    private async Task<bool> TryRestartLinuxService()
+    {
+        var helperResult = await TryRunLinuxHelperDetailed("restart-agent", ["restart-agent"]);
+        if (helperResult is not null)
+        {
+            return helperResult.Success;
+        }
+
+        return await TryRunProcess("systemctl", "restart brarevel-agent", admin: true);
+    }
+
+    /// <summary>
+    /// True when the command exits with 0. Admin rights come from UAC on Windows and from sudo
+    /// elsewhere, unless the watcher already has them.
+    /// </summary>
+    private async Task<bool> TryRunProcess(string fileName, string arguments, bool admin)
+    {
+        if (admin && OperatingSystem.IsWindows())
+        {
+            try
+            {
+                // Elevation needs the shell, which cannot redirect output; the exit code is all
+                // there is to read.
+                using var elevated = Process.Start(new ProcessStartInfo(fileName, arguments) { UseShellExecute = true, Verb = "runas" });
+                if (elevated is null)
+                {
+                    return false;
+                }
+
+                await elevated.WaitForExitAsync();
+                return elevated.ExitCode == 0;
+            }
+            catch
+            {
+                return false;
+            }
+        }
+
+        var args = arguments.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        if (!admin || Environment.IsPrivilegedProcess)
+        {
+            return (await RunProcessWithOutput(CreateCommandStartInfo(fileName, args), $"{fileName} {arguments}", redirectInput: true, stdin: null)).Success;
+        }
+
+        var password = await EnsureSudoPasswordAsync();
+        if (string.IsNullOrEmpty(password))
+        {
+            return false;
+        }
+
+        var result = await RunProcessWithOutput(
+            CreateCommandStartInfo("sudo", ["-S", "-p", "", fileName, .. args]),
+            $"sudo {fileName} {arguments}",
+            redirectInput: true,
+            stdin: password + "\n");
+        if (IsSudoAuthenticationFailure(result))
+        {
+            _sudoPasswordCache = null;
+        }
+
+        return result.Success;
+    }
+
+    /// <summary>
+    /// Reads the agent config the same way the control-request writer finds it: the path set in
+    /// the watcher config, else the default.
+    /// </summary>
+    private static AgentSettingsFileStore.AgentSettingsSnapshot ResolveAgentSettingsSnapshot()
+    {
+        var configured = WatchConfig.TryLoad()?.AgentConfigPath?.Trim();
+        return AgentSettingsFileStore.Load(string.IsNullOrWhiteSpace(configured) ? AgentConfigProbe.DefaultPath : configured);
+    }
+
+    /// <summary>
+    /// The config file belongs to the agent service, which may run as another user, so the
+    /// watcher builds the new file and queues it for the agent to apply (and restart if asked).
+    /// </summary>
+    private static async Task<CommandRunResult> SaveAgentSettingsAsync(string configPath, AgentSettingsFileStore.AgentSettingsValues values, bool restartAfterApply)
+    {
+        string json;
+        try
+        {
+            json = AgentSettingsFileStore.BuildFileContents(configPath, values);
+        }
+        catch (Exception ex)
+        {
+            return new CommandRunResult(false, $"The current agent config could not be read, so nothing was saved: {ex.Message}");
+        }
+
+        var request = await AgentJobControlRequestWriter.RequestApplyAgentSettingsAsync(json, configPath, restartAfterApply);
+        return new CommandRunResult(request.Success, request.Message);
+    }
+
+    private static async Task<bool> TrySetClipboard(string text)
+    {
+        if (Avalonia.Application.Current?.ApplicationLifetime is not IClassicDesktopStyleApplicationLifetime { MainWindow.Clipboard: { } clipboard })
+        {
+            return false;
+        }
+
+        try
+        {
+            await clipboard.SetTextAsync(text);
+            return true;
+        }
+        catch
+        {
+            return false;
+        }
+    }
+
+    private static readonly Lock HostLogLock = new();
+
+    /// <summary>
+    /// The watcher's own problems go to watch-host.log beside its config, in the agent's log line
+    /// format, so the same tools read both. Writing is best effort and may run on any thread.
+    /// </summary>
+    private static void AppendHostLog(string level, string message)
+    {
+        var shortLevel = level.ToLowerInvariant() switch
+        {
+            "error" => "fail",
+            "warn" or "warning" => "warn",
+            _ => "info"
+        };
+        try
+        {
+            lock (HostLogLock)
+            {
+                Directory.CreateDirectory(WatchConfig.ConfigDirectory);
+                File.AppendAllText(
+                    Path.Combine(WatchConfig.ConfigDirectory, "watch-host.log"),
+                    $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} [{shortLevel}] BrareVel.Watch: {message}{Environment.NewLine}");
+            }
+        }
+        catch
+        {
+            // Nowhere left to report a failed log write.
+        }
+    }
+
+    /// <summary>
+    /// Stops the timers and every poller, and unhooks their events first so a late callback
+    /// cannot touch the view model while it goes away.
+    /// </summary>
+    public void Dispose()
+    {
+        _clockTimer.Stop();
+        _resourceTimer.Stop();
+        _doctorTimer.Stop();
+        _settingsReloadTimer.Stop();
+        _settingsWatcher?.Dispose();
+
+        _healthMonitoring.SnapshotChanged -= OnHealthSnapshotChanged;
+        _healthMonitoring.Dispose();
+
+        _logStreaming.BatchReceived -= OnLogBatchReceived;
+        _logStreaming.StreamWarning -= OnLogStreamWarning;
+        _logStreaming.DisposeAsync().AsTask().GetAwaiter().GetResult();
+
+        if (_profileTracking is not null)
+        {
+            _profileTracking.SnapshotUpdated -= OnProfileSnapshotUpdated;
+            _profileTracking.Dispose();
+        }
+
+        if (_accountImportTracking is not null)
+        {
+            _accountImportTracking.SnapshotUpdated -= OnAccountImportSnapshotUpdated;
+            _accountImportTracking.Dispose();
+        }
+
+        if (_jobTracking is not null)
+        {
+            _jobTracking.StatusChanged -= OnStatusUpdated;
+            _jobTracking.SnapshotChanged -= OnJobTrackingSnapshotChanged;
+            _jobTracking.DisposeAsync().AsTask().GetAwaiter().GetResult();
+        }
     }
 }

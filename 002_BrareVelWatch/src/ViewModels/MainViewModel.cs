@@ -61,6 +61,12 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     private readonly List<LogLine> _recentJobLogLines;
     private List<JobSummaryEntry> _apiJobs = [];
     private List<JobSummaryEntry> _logJobs = [];
+    /// <summary>
+    /// The merged job list the dashboard last rendered, and when it arrived; row heartbeats are
+    /// measured against that time so every row of one render shares the same clock.
+    /// </summary>
+    private List<JobSummaryEntry> _liveJobsSource = [];
+    private DateTime _liveJobSnapshotAtUtc = DateTime.UtcNow;
     private List<AgentProfileLiveStateDto> _allProfiles = [];
     private AgentApiStatus? _lastApiStatus;
     /// <summary>

@@ -120,6 +120,8 @@ public sealed partial class MainWindow : Window
 		{
 			_vm.FilteredLogLines.CollectionChanged -= OnFilteredLogLinesChanged;
 			_vm.PropertyChanged -= OnVmPropertyChanged;
+			// The window made this view model, so closing it stops the view model's pollers too.
+			_vm.Dispose();
 			_vm = null;
 		}
 		if (_logList is not null)

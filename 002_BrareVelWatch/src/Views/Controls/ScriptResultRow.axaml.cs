@@ -10,7 +10,7 @@ public partial class ScriptResultRow : UserControl
     {
         InitializeComponent();
 
-        if (FindControl<Button>("CopyButton") is { } copyButton)
+        if (this.FindControl<Button>("CopyButton") is { } copyButton)
             copyButton.Click += OnCopyClicked;
     }
 
