@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
@@ -10,6 +11,12 @@ namespace BrareVel.Watch.Views;
 
 public sealed partial class MainWindow : Window
 {
+    /// <summary>
+    /// The profiles page names this in its XAML (x:Static), so the code-built row is its item
+    /// template without any wiring in the constructor.
+    /// </summary>
+    public static IDataTemplate ProfileRowTemplate { get; } = new FuncDataTemplate<ProfileRowVm>((_, _) => BuildProfileRow());
+
     /// <summary>
     /// Builds one profile row in code. Every binding path is a plain string resolved against the
     /// row's DataContext, so a misspelled name leaves that cell blank at runtime instead of failing

@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Collections;
 using Avalonia.Data;
 using Avalonia.Input;
@@ -25,6 +26,12 @@ namespace BrareVel.Watch.Views;
 
 public sealed partial class MainWindow : Window
 {
+    /// <summary>
+    /// The account-imports page names this in its XAML (x:Static), so the code-built row is its
+    /// item template without any wiring in the constructor.
+    /// </summary>
+    public static IDataTemplate AccountRowTemplate { get; } = new FuncDataTemplate<AccountImportRowVm>((_, _) => BuildAccountRow());
+
     /// <summary>
     /// Builds a fresh row each call, since an Avalonia control can have only one parent. All
     /// bindings have no source, so they resolve against the row's DataContext.
