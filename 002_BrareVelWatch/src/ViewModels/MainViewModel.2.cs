@@ -47,6 +47,10 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         ProfileProviderSources = new ObservableCollection<string> { "All Sources" };
         LogTimeRanges = new[] { "Today", "Last 1h", "Last 6h", "Last 24h", "Last 7d", "All" };
         LogLevelFilters = new[] { "All", "Info", "Warning", "Error", "Debug" };
+        // The feed shows nothing until a range and a level are chosen, so it starts on the first
+        // of each: today's lines, every level.
+        SelectedLogTimeRange = LogTimeRanges[0];
+        SelectedLogLevelFilter = LogLevelFilters[0];
         ProfileCapabilityFilters = new[] { "All Capabilities", "Can post", "Can comment", "Post blocked", "Comment blocked", "Unknown" };
         ProfileStateFilters = new[] { "All States", "Healthy", "Cooldown", "Needs verification", "Needs review", "Disabled", "Banned", "Spam quarantine" };
         ProfileInUseFilters = new[] { "All Status", "Available", "In use" };

@@ -164,21 +164,19 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         IsStatus(status, "Failed") || IsStatus(status, "Abandoned");
 
     /// <summary>
-    /// The header pill after each job render: the source's own message, plus how many jobs run
-    /// while it is reachable. Before the first status it keeps its "connecting" text.
+    /// Re-applies the header pill for the last status after a job render, in OnStatusUpdated's
+    /// words and colours. Before the first status it keeps its "connecting" text.
     /// </summary>
     private void SetApiConnectionState(AgentApiStatus? status)
     {
         if (status is null)
             return;
 
-        var sourceText = !string.IsNullOrWhiteSpace(status.AgentMessage)
+        AgentStatusText = !string.IsNullOrWhiteSpace(status.AgentMessage)
             ? status.AgentMessage
             : status.IsReachable
                 ? (OperatingSystem.IsLinux() ? "Live state online" : "Local API online")
                 : (OperatingSystem.IsLinux() ? "Live state unavailable" : "Local API optional (offline)");
-        var running = _liveJobsSource.Count(job => IsStatus(job.Status, "Running"));
-        AgentStatusText = status.IsReachable && running > 0 ? $"{sourceText} · {running} running" : sourceText;
         AgentStatusColor = new SolidColorBrush(Color.Parse(status.IsReachable ? "#4caf7d" : "#f0a030"));
     }
 
