@@ -111,8 +111,15 @@ public sealed class LogTailService(string logDirectory) : ILogTailSource, IDispo
     public void Dispose()
     {
         _cts.Cancel();
-        // Waits at most 2 s for the loop to stop.
-        _task?.Wait(2000);
+        // Waits at most 2 s for the loop to stop. The loop ends by its delay throwing on
+        // cancellation, so a cancelled task is the normal outcome here.
+        try
+        {
+            _task?.Wait(2000);
+        }
+        catch (AggregateException ex) when (ex.InnerExceptions.All(e => e is OperationCanceledException))
+        {
+        }
         _cts.Dispose();
     }
 }

@@ -228,7 +228,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
            profile.CommentSpamBlockUntilUtc > DateTime.UtcNow ||
            string.Equals(profile.State, "Cooldown", StringComparison.OrdinalIgnoreCase);
 
-    private void ApplyProfileFilters(bool resetPage = true)
+    private void ApplyProfileFilters(bool resetPage = false)
     {
         if (resetPage)
         {
