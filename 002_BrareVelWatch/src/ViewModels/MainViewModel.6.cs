@@ -142,12 +142,16 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
     private static void ReplaceFilterOptions(ObservableCollection<string> target, string defaultLabel, IEnumerable<string?> values)
     {
-        target.Clear();
-        target.Add(defaultLabel);
         var normalizedValues = values
             .Where(value => !string.IsNullOrWhiteSpace(value))
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .OrderBy(value => value);
+        // Left as it is when nothing changed: clearing it makes the window's filter ComboBox drop
+        // its selection and write null back, which refilters and loses the selected profile.
+        if (target.SequenceEqual(normalizedValues.Prepend(defaultLabel)))
+            return;
+        target.Clear();
+        target.Add(defaultLabel);
         foreach (var value in normalizedValues)
         {
             // The value cannot be null here because blanks were filtered out above.
