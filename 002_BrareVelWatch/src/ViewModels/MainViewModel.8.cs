@@ -74,7 +74,7 @@ public sealed partial class MainViewModel
     private string _selectedProfileInUseFilter = "All Status";
 
     [ObservableProperty]
-    private string _selectedProfileSort = "Network";
+    private string _selectedProfileSort = "Name";
 
     [ObservableProperty]
     private string _profileSummaryFilter = "";
