@@ -158,12 +158,7 @@ public sealed class AgentLiveStatePollingService(string statePath) : IJobTrackin
             ? new JobTrackingSnapshot([], true, status.ApiMessage)
             : new JobTrackingSnapshot(jobs, false, string.Empty);
 
-        // The snapshot record holds a list, which compares by reference, so the jobs are compared
-        // entry by entry; the maintenance message then appears once per change, not every poll.
-        if (_lastSnapshot is null
-            || _lastSnapshot.IsDegraded != snapshot.IsDegraded
-            || _lastSnapshot.StatusMessage != snapshot.StatusMessage
-            || !_lastSnapshot.Jobs.SequenceEqual(snapshot.Jobs))
+        if (snapshot != _lastSnapshot)
         {
             _lastSnapshot = snapshot;
             SnapshotChanged?.Invoke(snapshot);
