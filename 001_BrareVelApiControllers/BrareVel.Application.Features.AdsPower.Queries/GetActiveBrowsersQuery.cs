@@ -4,7 +4,7 @@ namespace BrareVel.Application.Features.AdsPower.Queries;
 
 public sealed record GetActiveBrowsersQuery;
 
-public sealed record ActiveBrowser(string AdsPowerUserId, string? DebugPort, string? PuppeteerWs);
+public sealed record ActiveBrowser(string AdsPowerUserId);
 
 public sealed record GetActiveBrowsersResult(IReadOnlyList<ActiveBrowser> Browsers);
 
@@ -17,6 +17,6 @@ public sealed class GetActiveBrowsersQueryHandler(IAdsPowerClient adsPower)
     {
         var browsers = await adsPower.GetActiveBrowsersAsync(ct);
         return new GetActiveBrowsersResult(
-            browsers.Select(b => new ActiveBrowser(b.UserId, b.DebugPort, b.PuppeteerWs)).ToList());
+            browsers.Select(b => new ActiveBrowser(b.UserId)).ToList());
     }
 }

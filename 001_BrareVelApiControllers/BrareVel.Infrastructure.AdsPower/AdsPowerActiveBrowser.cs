@@ -1,6 +1,6 @@
 namespace BrareVel.Infrastructure.AdsPower;
 
 /// <summary>
-/// A browser AdsPower reports open, with where automation can attach to it.
+/// A browser AdsPower reports open.
 /// </summary>
-public sealed record AdsPowerActiveBrowser(string UserId, string? DebugPort, string? PuppeteerWs);
+public sealed record AdsPowerActiveBrowser(string UserId);

@@ -6,6 +6,4 @@ namespace BrareVel.Infrastructure.AdsPower;
 public sealed record OpenBrowserResult(
     bool Success,
     string UserId,
-    string? Message,
-    string? DebugPort,
-    string? PuppeteerWs);
+    string? Message);
