@@ -558,23 +558,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             return (await RunProcessWithOutput(CreateCommandStartInfo(fileName, args), $"{fileName} {arguments}", redirectInput: true, stdin: null)).Success;
         }
 
-        var password = await EnsureSudoPasswordAsync();
-        if (string.IsNullOrEmpty(password))
-        {
-            return false;
-        }
-
-        var result = await RunProcessWithOutput(
-            CreateCommandStartInfo("sudo", ["-S", "-p", "", fileName, .. args]),
-            $"sudo {fileName} {arguments}",
-            redirectInput: true,
-            stdin: password + "\n");
-        if (IsSudoAuthenticationFailure(result))
-        {
-            _sudoPasswordCache = null;
-        }
-
-        return result.Success;
+        return (await RunSudoCommandDetailed($"{fileName} {arguments}", fileName, args)).Success;
     }
 
     /// <summary>
