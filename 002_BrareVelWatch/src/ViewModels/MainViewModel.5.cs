@@ -399,7 +399,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 if (!IsTerminalStatus(state.Status))
                     state.Status = "Running";
                 state.LastProgressAt = timestampUtc;
-                state.LastProgressStage = progressStatus!;
+                // The progress pattern's group is "stage", which TryMatchJobState does not return.
+                state.LastProgressStage = JobProgressRegex.Match(text).Groups["stage"].Value;
                 state.LastProgressMessage = ExtractProgressMessage(text, line.Metadata) ?? "Job progress updated";
                 // Counts are only overwritten when the metadata holds a non-negative integer.
                 // Otherwise the previous value stays.
