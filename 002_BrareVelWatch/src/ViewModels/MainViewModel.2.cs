@@ -118,6 +118,11 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         _healthMonitoring.SnapshotChanged += OnHealthSnapshotChanged;
         _healthMonitoring.Start();
 
+        // Only log lines naming MireRio set its status (UpdateSaasStatusFromLog); until the first one
+        // the header and the Heartbeat row say it is not known yet rather than showing nothing.
+        SaasStatusText = "MireRio: Unknown";
+        SaasStatusColor = new SolidColorBrush(Color.Parse("#8892a0"));
+
         _logStreaming = new LogStreamingService(ResolveCandidateLogDirectories(cfg.LogDirectory));
         _logStreaming.BatchReceived += OnLogBatchReceived;
         _logStreaming.StreamWarning += OnLogStreamWarning;

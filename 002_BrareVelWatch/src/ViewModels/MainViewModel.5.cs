@@ -654,10 +654,10 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         }
 
         var local = DateTime.Now;
-        // The invariant culture keeps the AM/PM text and month names fixed whatever the system
-        // locale.
-        CurrentTimeText = local.ToString("hh:mm:ss tt", CultureInfo.InvariantCulture);
-        CurrentDateText = local.ToString("MMM dd, yyyy", CultureInfo.InvariantCulture);
+        // The same formats as the first texts (CurrentTimeText, CurrentDateText), so the header
+        // keeps its look once the timer ticks.
+        CurrentTimeText = local.ToString("HH:mm:ss");
+        CurrentDateText = local.ToString("dddd, dd MMMM yyyy");
         RebuildLogFilter();
     }
     [RelayCommand]
