@@ -63,6 +63,9 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         }
         ProfileControlStatus = "Refreshing profiles...";
         await _profileTracking.RefreshNowAsync();
+        // Cleared once the refresh is done, so the status line falls back to the sync time
+        // (ProfileStatusSummary) instead of reading "Refreshing" for good.
+        ProfileControlStatus = string.Empty;
     }
 
     [RelayCommand]
