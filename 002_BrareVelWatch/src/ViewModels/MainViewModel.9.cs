@@ -43,11 +43,13 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     partial void OnSelectedProfileInUseFilterChanged(string value) => ApplyProfileFilters(true);
     partial void OnSelectedProfileSortChanged(string value) => ApplyProfileFilters(true);
 
-    partial void OnSelectedProfileChanged(ProfileRowVm? value)
+    partial void OnSelectedProfileChanged(ProfileRowVm? oldValue, ProfileRowVm? value)
     {
         // Changing the selection replaces the note draft, so unsaved draft text is discarded. No
         // selection gives an empty draft.
-        OperatorNoteDraft = value?.OperatorNote ?? string.Empty;
+        // A poll's new row for the same profile is no change of selection, so the draft stays.
+        if (oldValue?.ProfileId != value?.ProfileId)
+            OperatorNoteDraft = value?.OperatorNote ?? string.Empty;
         OnPropertyChanged(nameof(HasSelectedProfile));
     }
 

@@ -147,4 +147,29 @@ public sealed class MainViewModelTests
 
         public void Dispose() => _listener.Close();
     }
+
+    [AvaloniaFact]
+    public async Task A_poll_keeps_the_typed_note_and_choosing_another_profile_replaces_it()
+    {
+        var profiles = new[] { "p1", "p2" }.Select(id => new AgentProfileLiveStateDto
+        {
+            ProfileId = id,
+            ProfileName = id,
+            ProviderSource = "AdsPower",
+            State = "Healthy",
+            OperatorNote = $"saved note of {id}"
+        }).ToList();
+        using var api = new ProfilesApi(new ProfileOperationsSnapshotDto { RetrievedAtUtc = DateTime.UtcNow, ProviderSource = "AdsPower", Profiles = profiles });
+        using var sandbox = new WatchConfigSandbox(api.BaseAddress);
+        using var vm = new MainViewModel();
+        var selected = await WaitFor(() => vm.SelectedProfile);
+        vm.OperatorNoteDraft = "typed note";
+
+        await vm.RefreshProfilesCommand.ExecuteAsync(null);
+        await WaitFor(() => vm.SelectedProfile != selected ? vm.SelectedProfile : null);
+        Assert.Equal(("p1", "typed note"), (vm.SelectedProfile!.ProfileId, vm.OperatorNoteDraft));
+
+        vm.SelectProfileRowCommand.Execute(vm.Profiles.Single(row => row.ProfileId == "p2"));
+        Assert.Equal("saved note of p2", vm.OperatorNoteDraft);
+    }
 }
