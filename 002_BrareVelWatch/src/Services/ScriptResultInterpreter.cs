@@ -17,14 +17,16 @@ public sealed class ScriptResultInterpreter
     private const int MaxSummaryLength = 160;
 
     private static readonly Regex WarningLine = new(@"\b(warn|warning)\b", RegexOptions.IgnoreCase | RegexOptions.Compiled);
-    private static readonly Regex ErrorLine = new(@"\b(error|failed|failure|fatal|denied|not found|exit code)\b", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+    private static readonly Regex ErrorLine = new(@"\b(error|failed|failure|fatal|denied|not found)\b", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+    // The runner's own lines around the output ("$ command", "Exit code N.") are not the command's words.
+    private static readonly Regex RunnerLine = new(@"^(\$ .*|Exit code -?\d+\.)$", RegexOptions.Compiled);
 
     public ScriptResultInterpretation Interpret(bool success, string? details)
     {
         var lines = (details ?? string.Empty)
             .Split('\n')
             .Select(line => line.Trim())
-            .Where(line => line.Length > 0)
+            .Where(line => line.Length > 0 && !RunnerLine.IsMatch(line))
             .ToList();
 
         if (!success)

@@ -7,12 +7,13 @@ public sealed class ScriptResultInterpreterTests
     private readonly ScriptResultInterpreter _interpreter = new();
 
     [Fact]
-    public void A_failed_command_is_an_error_summarised_by_its_first_error_line()
+    public void A_failed_command_is_an_error_summarised_by_its_first_error_line_else_its_own_last_line()
     {
         var result = _interpreter.Interpret(false, "Checking service...\nError: unit brarevel-agent not found\nFailed: exit code 5\n");
 
         Assert.Equal("Error", result.Tone);
         Assert.Equal("Error: unit brarevel-agent not found", result.Summary);
+        Assert.Equal("mirerio: agent is not running", _interpreter.Interpret(false, "$ mirerio status brarevel\nActive: inactive (dead)\nmirerio: agent is not running\nExit code 3.").Summary);
     }
 
     [Fact]
@@ -27,7 +28,7 @@ public sealed class ScriptResultInterpreterTests
     [Fact]
     public void A_clean_success_is_summarised_by_its_last_line_or_a_default()
     {
-        Assert.Equal(new ScriptResultInterpretation("Success", "Service restarted."), _interpreter.Interpret(true, "Restarting...\nService restarted.\n"));
-        Assert.Equal(new ScriptResultInterpretation("Success", "Command finished successfully."), _interpreter.Interpret(true, "  \n"));
+        Assert.Equal(new ScriptResultInterpretation("Success", "Service restarted."), _interpreter.Interpret(true, "$ mirerio restart brarevel\nRestarting...\nService restarted.\nExit code 0."));
+        Assert.Equal(new ScriptResultInterpretation("Success", "Command finished successfully."), _interpreter.Interpret(true, "$ mirerio restart brarevel\n  \nExit code 0."));
     }
 }
