@@ -156,8 +156,7 @@ public class ProfilesController : ControllerBase
             return false;
 
         // Trimmed and case-insensitive, so " pause " and "Pause" parse alike.
-        // Enum.TryParse also takes any number; one that names no action is refused.
-        return Enum.TryParse(raw.Trim(), ignoreCase: true, out action) && Enum.IsDefined(action);
+        return Enum.TryParse(raw.Trim(), ignoreCase: true, out action);
     }
 
     /// <summary>

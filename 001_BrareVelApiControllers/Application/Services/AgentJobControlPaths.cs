@@ -25,7 +25,7 @@ public static class AgentJobControlPaths
             : Path.GetFullPath(configuredDirectory.Trim());
 
     public static string GetAbandonRequestPath(string directory, string? jobId)
-        => Path.Combine(directory, $"abandon-{ToFileNamePart(jobId)}.json");
+        => Path.Combine(directory, $"abandon-{jobId}.json");
 
     public static string GetClearCacheRequestPath(string directory)
         => Path.Combine(directory, "clear-cache.json");
@@ -34,19 +34,8 @@ public static class AgentJobControlPaths
         => Path.Combine(directory, "reset-rotation.json");
 
     public static string GetProfileControlRequestPath(string directory, string? profileId)
-        => Path.Combine(directory, $"profile-control-{ToFileNamePart(profileId)}.json");
+        => Path.Combine(directory, $"profile-control-{profileId}.json");
 
     public static string GetApplyAgentSettingsRequestPath(string directory)
         => Path.Combine(directory, "apply-agent-settings.json");
-
-    /// <summary>
-    /// Ids come from outside (the API, the agent's logs), so characters that cannot stand in a file
-    /// name, such as '/', become '_' rather than reaching another directory.
-    /// </summary>
-    private static string ToFileNamePart(string? id)
-    {
-        var invalid = Path.GetInvalidFileNameChars();
-        var chars = (id ?? string.Empty).Trim().Select(c => invalid.Contains(c) ? '_' : c).ToArray();
-        return chars.Length == 0 ? "_" : new string(chars);
-    }
 }

@@ -68,7 +68,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
     private void OnJobsUpdated(IReadOnlyList<JobSummaryEntry> jobs)
     {
-        // Posted to the UI thread because the bound properties changed by RenderJobDashboard must
+        // Posted to the UI thread because the bound properties changed by RenderLiveJobs must
         // be set there. The list is copied before use.
         Dispatcher.UIThread.Post(() =>
         {
@@ -102,8 +102,6 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             {
                 JobId = job.JobId,
                 ActionName = job.JobType,
-                // Every job the agent runs posts to Facebook groups.
-                Platform = "Facebook",
                 Duration = FormatDuration(duration < TimeSpan.Zero ? TimeSpan.Zero : duration),
                 Status = job.Status,
                 Heartbeat = job.LastProgressAt is { } lastProgressAt
@@ -654,10 +652,10 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         }
 
         var local = DateTime.Now;
-        // The same formats as the first texts (CurrentTimeText, CurrentDateText), so the header
-        // keeps its look once the timer ticks.
-        CurrentTimeText = local.ToString("HH:mm:ss");
-        CurrentDateText = local.ToString("dddd, dd MMMM yyyy");
+        // The invariant culture keeps the AM/PM text and month names fixed whatever the system
+        // locale.
+        CurrentTimeText = local.ToString("hh:mm:ss tt", CultureInfo.InvariantCulture);
+        CurrentDateText = local.ToString("MMM dd, yyyy", CultureInfo.InvariantCulture);
         RebuildLogFilter();
     }
     [RelayCommand]

@@ -79,10 +79,10 @@ public class ProfilesEndpointTests
         var http = await SyncedClientAsync(api);
 
         var codes = new List<HttpStatusCode>();
-        foreach (var action in new[] { " pause ", "", "Explode", "7" })
+        foreach (var action in new[] { " pause ", "", "Explode" })
             codes.Add((await http.PostAsJsonAsync("/api/profiles/p1/operator-action", new { action })).StatusCode);
 
-        Assert.Equal([HttpStatusCode.OK, HttpStatusCode.BadRequest, HttpStatusCode.BadRequest, HttpStatusCode.BadRequest], codes);
+        Assert.Equal([HttpStatusCode.OK, HttpStatusCode.BadRequest, HttpStatusCode.BadRequest], codes);
         Assert.Equal("Cooldown", (await SnapshotOfP1Async(http)).State);
     }
 

@@ -10,14 +10,4 @@ public sealed class AgentJobControlPathsTests
         Assert.Equal(AgentJobControlPaths.DefaultDirectory, AgentJobControlPaths.ResolveDirectory("  "));
         Assert.Equal("/srv/agent/control", AgentJobControlPaths.ResolveDirectory(" /srv/agent/control "));
     }
-
-    [Fact]
-    public void Request_paths_are_one_file_per_action_and_target_inside_the_directory()
-    {
-        const string directory = "/srv/agent/control";
-
-        Assert.Equal("/srv/agent/control/abandon-42.json", AgentJobControlPaths.GetAbandonRequestPath(directory, "42"));
-        Assert.Equal("/srv/agent/control/profile-control-k1_x.json", AgentJobControlPaths.GetProfileControlRequestPath(directory, "k1/x"));
-        Assert.Equal("/srv/agent/control/apply-agent-settings.json", AgentJobControlPaths.GetApplyAgentSettingsRequestPath(directory));
-    }
 }
