@@ -7,7 +7,7 @@ Endpoints (all GET, answers {"code": 0, "msg": ..., "data": ...}, code -1 on an 
   /status                                   AdsPower is up
   /api/v1/user/list?page=&page_size=        profiles, read from the profiles file
   /api/v1/group/list?page=&page_size=       groups, read from the profiles file
-  /api/v1/browser/start?user_id=            marks the profile's browser open, hands out a debug port
+  /api/v1/browser/start?user_id=            marks the profile's browser open
   /api/v1/browser/stop?user_id=             closes it
   /api/v1/browser/local-active              browsers open now
 
@@ -15,10 +15,7 @@ The profiles file is JSON: {"groups": [{"group_id", "group_name"}],
 "profiles": [{"user_id", "name", "group_id"}]}. It is read again on every call, so edits show at
 once. Open browsers are kept in memory only.
 
-Settings (flags or environment): --host / ADSPOWER_STUB_HOST (127.0.0.1),
---port / ADSPOWER_STUB_PORT (50325), --profiles / ADSPOWER_STUB_PROFILES (profiles.sample.json
-beside this file), --api-key / ADSPOWER_STUB_API_KEY (empty: no key asked for; otherwise callers
-must send "Authorization: Bearer <key>", as AdsPower does with API verification on).
+It serves profiles.sample.json beside this file on 127.0.0.1, port --port (50325).
 """
 
 import argparse
@@ -32,12 +29,10 @@ HERE = os.path.dirname(os.path.abspath(__file__))
 
 
 class AdsPowerState:
-    def __init__(self, profiles_path, host):
+    def __init__(self, profiles_path):
         self.profiles_path = profiles_path
-        self.host = host
         self.lock = threading.Lock()
-        self.open_browsers = {}  # user_id -> debug port
-        self.next_port = 9222
+        self.open_browsers = set()
 
     def load(self):
         with open(self.profiles_path, encoding="utf-8") as f:
@@ -47,31 +42,20 @@ class AdsPowerState:
             {
                 "user_id": p["user_id"],
                 "name": p.get("name", ""),
-                "group_id": str(p.get("group_id", "0")),
                 "group_name": groups.get(str(p.get("group_id", "0")), ""),
             }
             for p in doc.get("profiles", [])
         ]
         return groups, profiles
 
-    def browser(self, user_id, port):
-        return {
-            "user_id": user_id,
-            "ws": {
-                "puppeteer": f"ws://{self.host}:{port}/devtools/browser/{user_id}",
-                "selenium": f"{self.host}:{port}",
-            },
-            "debug_port": str(port),
-        }
-
 
 def page_of(items, query):
     page = max(1, int(query.get("page", ["1"])[0]))
     size = max(1, int(query.get("page_size", ["100"])[0]))
-    return {"list": items[(page - 1) * size: page * size], "page": page, "page_size": size}
+    return {"list": items[(page - 1) * size: page * size]}
 
 
-def make_handler(state, api_key):
+def make_handler(state):
     class Handler(BaseHTTPRequestHandler):
         def answer(self, code, msg, data=None):
             body = {"code": code, "msg": msg}
@@ -87,9 +71,6 @@ def make_handler(state, api_key):
         def do_GET(self):
             url = urlparse(self.path)
             query = parse_qs(url.query)
-            if api_key and self.headers.get("Authorization") != f"Bearer {api_key}":
-                return self.answer(-1, "API key is invalid")
-
             try:
                 groups, profiles = state.load()
             except (OSError, ValueError, KeyError) as e:
@@ -108,23 +89,17 @@ def make_handler(state, api_key):
                 if user_id not in known:
                     return self.answer(-1, "user_id is not exists")
                 with state.lock:
-                    port = state.open_browsers.get(user_id)
-                    if port is None:
-                        port = state.next_port
-                        state.next_port += 1
-                        state.open_browsers[user_id] = port
-                data = state.browser(user_id, port)
-                del data["user_id"]
-                return self.answer(0, "success", data)
+                    state.open_browsers.add(user_id)
+                return self.answer(0, "success")
             if url.path == "/api/v1/browser/stop":
                 with state.lock:
-                    closed = state.open_browsers.pop(user_id, None)
-                if closed is None:
-                    return self.answer(-1, "browser is not open")
+                    if user_id not in state.open_browsers:
+                        return self.answer(-1, "browser is not open")
+                    state.open_browsers.remove(user_id)
                 return self.answer(0, "success")
             if url.path == "/api/v1/browser/local-active":
                 with state.lock:
-                    items = [state.browser(uid, port) for uid, port in state.open_browsers.items()]
+                    items = [{"user_id": uid} for uid in state.open_browsers]
                 return self.answer(0, "success", {"list": items})
             self.send_error(404)
 
@@ -136,16 +111,12 @@ def make_handler(state, api_key):
 
 def main():
     parser = argparse.ArgumentParser(description=__doc__.splitlines()[0])
-    parser.add_argument("--host", default=os.environ.get("ADSPOWER_STUB_HOST", "127.0.0.1"))
-    parser.add_argument("--port", type=int, default=int(os.environ.get("ADSPOWER_STUB_PORT", "50325")))
-    parser.add_argument("--profiles", default=os.environ.get(
-        "ADSPOWER_STUB_PROFILES", os.path.join(HERE, "profiles.sample.json")))
-    parser.add_argument("--api-key", default=os.environ.get("ADSPOWER_STUB_API_KEY", ""))
+    parser.add_argument("--port", type=int, default=50325)
     args = parser.parse_args()
 
-    state = AdsPowerState(args.profiles, args.host)
-    server = ThreadingHTTPServer((args.host, args.port), make_handler(state, args.api_key))
-    print(f"adspower-stub: serving {args.profiles} on http://{args.host}:{args.port}", flush=True)
+    profiles_path = os.path.join(HERE, "profiles.sample.json")
+    server = ThreadingHTTPServer(("127.0.0.1", args.port), make_handler(AdsPowerState(profiles_path)))
+    print(f"adspower-stub: serving {profiles_path} on http://127.0.0.1:{args.port}", flush=True)
     try:
         server.serve_forever()
     except KeyboardInterrupt:

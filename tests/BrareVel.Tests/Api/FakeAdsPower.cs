@@ -34,9 +34,9 @@ public sealed class FakeAdsPower : HttpMessageHandler
             "/status" => Answer(0),
             "/api/v1/user/list" => Answer(0, new { list = Profiles.Select(p => new { user_id = p.UserId, name = p.Name, group_name = p.Group }) }),
             "/api/v1/group/list" => Answer(0, new { list = Profiles.Select(p => p.Group).Distinct().Select(g => new { group_id = g.ToLowerInvariant(), group_name = g }) }),
-            "/api/v1/browser/start" when known && _open.Add(userId) => Answer(0, new { debug_port = "9222", ws = new { puppeteer = "ws://127.0.0.1:9222/devtools/browser/x" } }),
+            "/api/v1/browser/start" when known && _open.Add(userId) => Answer(0),
             "/api/v1/browser/stop" when _open.Remove(userId) => Answer(0),
-            "/api/v1/browser/local-active" => Answer(0, new { list = _open.Select(id => new { user_id = id, debug_port = "9222" }) }),
+            "/api/v1/browser/local-active" => Answer(0, new { list = _open.Select(id => new { user_id = id }) }),
             _ => Answer(-1)
         };
         return Task.FromResult(answer);
