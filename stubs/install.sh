@@ -5,7 +5,7 @@
 #                                                 than brarevel-agent to /usr/bin/systemctl
 #   /usr/local/libexec/brarevel/watch-helper      the Watch's privileged helper stand-in
 # /usr/local/bin comes before /usr/bin both on the usual PATH and in sudo's secure_path, so plain
-# and sudo calls reach the stand-ins. Needs the Debian packages sudo and xvfb.
+# and sudo calls reach the stand-ins. Needs the Debian package sudo.
 # `install.sh --remove` takes the links away again.
 set -e
 here=$(cd "$(dirname "$0")" && pwd)
