@@ -34,8 +34,11 @@ public static class AgentProfileSnapshotFactory
     }
 
     /// <summary>
-    /// The state label takes the first that applies: ban, quarantine, operator disable, cooldown
-    /// (pause included), in use, healthy. A profile with no health entry reads as healthy.
+    /// The state label, one of the Watch's state filters, takes the first that applies: ban,
+    /// verification, quarantine, operator disable, cooldown (pause included), healthy. Verification
+    /// goes before quarantine because the agent quarantines a profile that needs verification, and
+    /// the verification is what the operator must see to. Being in use is IsInUse, not a state. A
+    /// profile with no health entry reads as healthy.
     /// </summary>
     private static AgentProfileLiveStateDto CreateOne(
         Profile profile,
@@ -50,17 +53,19 @@ public static class AgentProfileSnapshotFactory
         var disabled = health?.OperatorDisabled == true;
         var cooling = status == AccountStatus.Cooling;
         var cooldownUntil = health?.CooldownUntilUtc > nowUtc ? health.CooldownUntilUtc : null;
+        var activity = health?.Activity;
+        var needsVerification = activity?.NeedsVerification == true;
 
         var restriction = banned ? "Banned"
             : quarantined ? "Spam quarantine"
             : disabled ? "Disabled by operator"
             : null;
 
-        var state = banned ? "Needs review"
+        var state = banned ? "Banned"
+            : needsVerification ? "Needs verification"
             : quarantined ? "Spam quarantine"
             : disabled ? "Disabled"
             : cooling ? "Cooldown"
-            : inUse ? "In use"
             : "Healthy";
 
         return new AgentProfileLiveStateDto
@@ -81,12 +86,31 @@ public static class AgentProfileSnapshotFactory
             PostSpamBlocked = quarantined,
             CommentSpamBlocked = quarantined,
             IsBanned = banned,
+            NeedsVerification = needsVerification,
             PostCooldownUntilUtc = cooling ? cooldownUntil : null,
             CommentCooldownUntilUtc = cooling ? cooldownUntil : null,
             PostSpamBlockUntilUtc = quarantined ? cooldownUntil : null,
             CommentSpamBlockUntilUtc = quarantined ? cooldownUntil : null,
             FirstSeenAtUtc = profile.FirstSeenAtUtc,
-            OperatorNote = health?.OperatorNote
+            Email = activity?.Email,
+            LastUsedAtUtc = activity?.LastUsedAtUtc,
+            LastPostAtUtc = activity?.LastPostAtUtc,
+            LastPostTarget = activity?.LastPostTarget,
+            LastCommentAtUtc = activity?.LastCommentAtUtc,
+            LastCommentTarget = activity?.LastCommentTarget,
+            TotalPosts = activity?.TotalPosts ?? 0,
+            TotalComments = activity?.TotalComments ?? 0,
+            ConsecutiveFailures = activity?.ConsecutiveFailures ?? 0,
+            OperatorNote = health?.OperatorNote,
+            History = activity?.History
+                .Select(entry => new AgentProfileActivityDto
+                {
+                    AtUtc = entry.AtUtc,
+                    Kind = entry.Kind,
+                    Detail = entry.Detail,
+                    Target = entry.Target
+                })
+                .ToList() ?? []
         };
     }
 }

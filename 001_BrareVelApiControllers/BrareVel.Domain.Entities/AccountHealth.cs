@@ -1,8 +1,8 @@
 namespace BrareVel.Domain.Entities;
 
 /// <summary>
-/// Rotation and operator state of one profile. RecordedStatus and CooldownUntilUtc are what the
-/// agent last recorded; the operator flags are what the operator set through the API.
+/// Rotation and operator state of one profile. RecordedStatus, CooldownUntilUtc and Activity are
+/// what the agent last recorded; the operator flags are what the operator set through the API.
 /// </summary>
 public sealed record AccountHealth(
     string ProfileId,
@@ -11,7 +11,8 @@ public sealed record AccountHealth(
     DateTime? CooldownUntilUtc,
     bool OperatorPaused,
     bool OperatorDisabled,
-    string? OperatorNote)
+    string? OperatorNote,
+    ProfileActivity? Activity = null)
 {
     /// <summary>
     /// A ban or quarantine outranks everything; otherwise a pause, or a cooldown still running at

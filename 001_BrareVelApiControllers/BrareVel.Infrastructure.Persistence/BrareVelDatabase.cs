@@ -5,9 +5,11 @@ namespace BrareVel.Infrastructure.Persistence;
 
 /// <summary>
 /// The one SQLite database the API reads and writes, named by ConnectionStrings:BrareVel. The
-/// agent fills <c>jobs</c> and <c>account_imports</c> and may record a profile's
-/// <c>account_status</c> and <c>cooldown_until_utc</c>; the API owns the rest. Times are stored
-/// as ISO-8601 text in UTC.
+/// agent fills <c>jobs</c>, <c>account_imports</c>, <c>profile_activity</c> and
+/// <c>profile_history</c> and may record a profile's <c>account_status</c> and
+/// <c>cooldown_until_utc</c>; the API owns the rest. Times are stored as ISO-8601 text in UTC.
+/// A profile's activity has tables of its own rather than columns on <c>profiles</c>, so that a
+/// database from an earlier run gains them at start.
 /// </summary>
 public sealed class BrareVelDatabase(IConfiguration configuration)
 {
@@ -51,6 +53,28 @@ public sealed class BrareVelDatabase(IConfiguration configuration)
             error          TEXT,
             created_at_utc TEXT NOT NULL,
             updated_at_utc TEXT NOT NULL
+        );
+
+        CREATE TABLE IF NOT EXISTS profile_activity (
+            profile_id           TEXT PRIMARY KEY,
+            last_used_at_utc     TEXT,
+            last_post_at_utc     TEXT,
+            last_post_target     TEXT,
+            last_comment_at_utc  TEXT,
+            last_comment_target  TEXT,
+            total_posts          INTEGER NOT NULL DEFAULT 0,
+            total_comments       INTEGER NOT NULL DEFAULT 0,
+            consecutive_failures INTEGER NOT NULL DEFAULT 0,
+            needs_verification   INTEGER NOT NULL DEFAULT 0
+        );
+
+        CREATE TABLE IF NOT EXISTS profile_history (
+            id         INTEGER PRIMARY KEY AUTOINCREMENT,
+            profile_id TEXT NOT NULL,
+            at_utc     TEXT NOT NULL,
+            kind       TEXT NOT NULL,
+            detail     TEXT NOT NULL,
+            target     TEXT
         );
         """;
 

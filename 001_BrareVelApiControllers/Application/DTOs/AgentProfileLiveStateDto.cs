@@ -15,7 +15,8 @@ public sealed class AgentProfileLiveStateDto
     public string ProviderSource { get; init; } = string.Empty;
 
     /// <summary>
-    /// The label the Watch colours by, e.g. "Healthy", "In use", "Cooldown", "Disabled".
+    /// The label the Watch filters and colours by: "Healthy", "Cooldown", "Needs verification",
+    /// "Needs review", "Disabled", "Banned" or "Spam quarantine".
     /// </summary>
     public string State { get; init; } = string.Empty;
     public bool IsInUse { get; init; }

@@ -26,11 +26,16 @@ public class ProfilesEndpointTests
         (await http.GetFromJsonAsync<ProfileOperationsSnapshotDto>("/api/profiles/operations"))!.Profiles.Single(p => p.ProfileId == "p1");
 
     [Fact]
-    public async Task Operations_has_one_entry_per_profile_with_source_and_leases()
+    public async Task Operations_has_one_entry_per_profile_with_source_leases_and_recorded_activity()
     {
         using var api = new ApiFactory(ApiFactory.NewDatabasePath());
         var http = await SyncedClientAsync(api);
         await http.PostAsJsonAsync("/api/adspower/profiles/open", new { userId = "p2" });
+        api.Execute(
+            "INSERT INTO profile_activity (profile_id, total_posts, needs_verification) VALUES ($id, $posts, $needsVerification)",
+            ("$id", "p3"), ("$posts", 4), ("$needsVerification", 1));
+        // The agent quarantines the profile that needs verification; the label names the verification.
+        api.Execute("UPDATE profiles SET account_status = $status WHERE user_id = $id", ("$status", "Quarantined"), ("$id", "p3"));
 
         var snapshot = await http.GetFromJsonAsync<ProfileOperationsSnapshotDto>("/api/profiles/operations");
 
@@ -38,8 +43,9 @@ public class ProfilesEndpointTests
         Assert.Equal(["p1", "p2", "p3"], snapshot.Profiles.Select(p => p.ProfileId));
         Assert.All(snapshot.Profiles, p => Assert.Equal("AdsPower", p.ProviderSource));
         var inUse = snapshot.Profiles.Single(p => p.IsInUse);
-        Assert.Equal(("p2", "In use"), (inUse.ProfileId, inUse.State));
+        Assert.Equal(("p2", "Healthy"), (inUse.ProfileId, inUse.State));
         Assert.Equal("Healthy", snapshot.Profiles[0].State);
+        Assert.Equal(("Needs verification", 4), (snapshot.Profiles[2].State, snapshot.Profiles[2].TotalPosts));
     }
 
     [Fact]

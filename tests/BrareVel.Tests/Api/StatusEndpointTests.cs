@@ -25,7 +25,7 @@ public class StatusEndpointTests
         Assert.Equal("operational", status!.Status);
         Assert.Equal(new ProfileSummary(Total: 3, Healthy: 1, Quarantined: 1, Banned: 1), status.Profiles);
         Assert.Equal((true, 3), (adsPower!.Reachable, adsPower.ProfileCount));
-        Assert.Equal(["Needs review", "Spam quarantine", "Healthy"], states);
+        Assert.Equal(["Banned", "Spam quarantine", "Healthy"], states);
     }
 
     [Fact]
