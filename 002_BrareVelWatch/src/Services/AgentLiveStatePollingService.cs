@@ -4,7 +4,7 @@ using BrareVel.Application.DTOs;
 namespace BrareVel.Watch.Services;
 
 /// <summary>
-/// Reads the agent's live-state file once a second and raises status, jobs and profiles from it.
+/// Reads the agent's live-state file once a second and raises status and jobs from it.
 /// Used on Linux, where the agent writes this file and no local API needs to run.
 ///
 /// The file is one JSON object, property names in camelCase, times ISO-8601 in UTC:
@@ -33,11 +33,10 @@ namespace BrareVel.Watch.Services;
 ///       "currentFacebookGroupUrl": "https://www.facebook.com/groups/example",
 ///       "currentAdsPowerGroupName": "Group A"
 ///     }
-///   ],
-///   "profiles": [ ... ]                          // AgentProfileLiveStateDto, camelCase
+///   ]
 /// }
 /// </code>
-/// Every member may be missing; the job and profile members not known to the agent are left out or
+/// Every member may be missing; the job members not known to the agent are left out or
 /// null. The agent replaces the file whole (write a temp file beside it, then rename), so a read
 /// never meets half a document, and rewrites it at least every few seconds: a file whose
 /// updatedAtUtc is older than <see cref="StaleAfter"/> means the agent has stopped, and is reported
@@ -55,11 +54,19 @@ public sealed class AgentLiveStatePollingService(string statePath) : IJobTrackin
     private Task? _task;
     private AgentApiStatus? _lastStatus;
     private JobTrackingSnapshot? _lastSnapshot;
-    private string? _lastProfilesJson;
 
     public event Action<AgentApiStatus>? StatusChanged;
     public event Action<JobTrackingSnapshot>? SnapshotChanged;
-    public event Action<IReadOnlyList<AgentProfileLiveStateDto>>? ProfilesChanged;
+
+    /// <summary>
+    /// Profiles come from the API, which ProfileOperationsApiService polls, so this source never
+    /// raises profiles.
+    /// </summary>
+    public event Action<IReadOnlyList<AgentProfileLiveStateDto>>? ProfilesChanged
+    {
+        add { }
+        remove { }
+    }
 
     public void Start()
     {
@@ -139,7 +146,6 @@ public sealed class AgentLiveStatePollingService(string statePath) : IJobTrackin
             .ToList();
 
         Publish(status, jobs);
-        PublishProfiles(state.Profiles);
     }
 
     /// <summary>
@@ -163,26 +169,6 @@ public sealed class AgentLiveStatePollingService(string statePath) : IJobTrackin
             _lastSnapshot = snapshot;
             SnapshotChanged?.Invoke(snapshot);
         }
-    }
-
-    private void PublishProfiles(JsonElement? profiles)
-    {
-        if (profiles is not { ValueKind: JsonValueKind.Array } array)
-        {
-            return;
-        }
-
-        // The DTOs are classes without value equality, so the raw text decides whether anything
-        // changed.
-        var raw = array.GetRawText();
-        if (raw == _lastProfilesJson)
-        {
-            return;
-        }
-
-        _lastProfilesJson = raw;
-        var parsed = array.Deserialize<List<AgentProfileLiveStateDto?>>(JsonOptions) ?? [];
-        ProfilesChanged?.Invoke(parsed.OfType<AgentProfileLiveStateDto>().ToList());
     }
 
     private static AgentApiStatus Unavailable(string agentMessage, string detail) => new(
@@ -240,6 +226,5 @@ public sealed class AgentLiveStatePollingService(string statePath) : IJobTrackin
         public bool BrowserProviderConnected { get; set; }
         public string? ProviderMessage { get; set; }
         public List<JobSummaryEntry?>? Jobs { get; set; }
-        public JsonElement? Profiles { get; set; }
     }
 }

@@ -1,4 +1,3 @@
-using BrareVel.Application.DTOs;
 using BrareVel.Watch.Services;
 
 namespace BrareVel.Tests.Watch;
@@ -11,7 +10,7 @@ public sealed class AgentLiveStatePollingServiceTests
         Path.Combine(Directory.CreateTempSubdirectory("brarevel-live-").FullName, "agent-live-state.json");
 
     [Fact]
-    public async Task A_fresh_file_gives_status_jobs_and_profiles()
+    public async Task A_fresh_file_gives_status_and_jobs()
     {
         var path = StatePath();
         var now = DateTime.UtcNow;
@@ -28,17 +27,14 @@ public sealed class AgentLiveStatePollingServiceTests
                 { "jobId": "0b6f7c1e-2d4a-4f0e-9a51-8c3d2e1f4a7b", "jobType": "Facebook post", "status": "Running",
                   "startedAt": "2025-05-01T09:58:00Z", "duration": null, "totalFacebookGroups": 5, "completedFacebookGroups": 2 },
                 { "jobId": "", "status": "Completed" }
-              ],
-              "profiles": [ { "profileId": "k1", "profileName": "Anna", "state": "Healthy", "isInUse": true } ]
+              ]
             }
             """);
         var status = new TaskCompletionSource<AgentApiStatus>();
         var snapshot = new TaskCompletionSource<JobTrackingSnapshot>();
-        var profiles = new TaskCompletionSource<IReadOnlyList<AgentProfileLiveStateDto>>();
         await using var service = new AgentLiveStatePollingService(path);
         service.StatusChanged += value => status.TrySetResult(value);
         service.SnapshotChanged += value => snapshot.TrySetResult(value);
-        service.ProfilesChanged += value => profiles.TrySetResult(value);
 
         service.Start();
 
@@ -51,8 +47,6 @@ public sealed class AgentLiveStatePollingServiceTests
         var job = Assert.Single(jobs.Jobs);
         Assert.Equal(("Running", 5, 2, (TimeSpan?)null), (job.Status, job.TotalFacebookGroups, job.CompletedFacebookGroups, job.Duration));
         Assert.Equal(new DateTime(2025, 5, 1, 9, 58, 0, DateTimeKind.Utc), job.StartedAt);
-        var profile = Assert.Single(await profiles.Task.WaitAsync(Wait));
-        Assert.Equal(("k1", "Anna", true), (profile.ProfileId, profile.ProfileName, profile.IsInUse));
     }
 
     [Fact]
