@@ -19,7 +19,7 @@ public sealed class ApiFactory(string databasePath, string browserProvider = "ad
     public FakeAdsPower AdsPower { get; } = new();
 
     public static string NewDatabasePath() =>
-        Path.Combine(Path.GetTempPath(), "brarevel-tests", Guid.NewGuid().ToString("N"), "brarevel.db");
+        Path.Combine(Directory.CreateTempSubdirectory("brarevel-api-test-").FullName, "brarevel.db");
 
     /// <summary>
     /// Runs SQL against the API's database, as the agent does when it records rows.

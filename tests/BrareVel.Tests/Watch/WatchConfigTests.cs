@@ -17,7 +17,8 @@ public sealed class WatchConfigTests
         if (OperatingSystem.IsLinux())
             Assert.Equal("/var/log/brarevel-agent", config.LogDirectory);
         Assert.Contains("\"apiBase\": \"http://localhost:47800\"", File.ReadAllText(WatchConfig.ConfigFilePath));
-        Assert.Equal(File.ReadAllText(WatchConfig.ConfigFilePath), File.ReadAllText(WatchConfig.SharedConfigFilePath));
+        if (WatchConfigSandbox.CanWriteSharedCopy)
+            Assert.Equal(File.ReadAllText(WatchConfig.ConfigFilePath), File.ReadAllText(WatchConfig.SharedConfigFilePath));
     }
 
     [Fact]
@@ -31,6 +32,8 @@ public sealed class WatchConfigTests
     [Fact]
     public void An_unreadable_user_file_falls_back_to_the_shared_copy()
     {
+        if (!WatchConfigSandbox.CanWriteSharedCopy)
+            return;
         using var sandbox = new WatchConfigSandbox("http://localhost:47801");
         WatchConfig.Save(WatchConfig.TryLoad()!);
         File.WriteAllText(WatchConfig.ConfigFilePath, "{ not json");

@@ -25,16 +25,21 @@ public static class WatchTestApp
 
 /// <summary>
 /// One Watch config for one test: a per-user watch-config.json pointing at a temporary log folder
-/// and agent config. WatchConfig also keeps a machine-wide copy, which is put back as it was.
-/// Tests using it share a collection, since they share those two files.
+/// and agent config. WatchConfig also keeps a machine-wide copy, which is put back as it was, with
+/// any folder made for it removed. Tests using it share a collection, since they share those files.
 /// </summary>
 internal sealed class WatchConfigSandbox : IDisposable
 {
     public const string Collection = "Watch config files";
 
-    private readonly string? _sharedBefore = File.Exists(WatchConfig.SharedConfigFilePath)
-        ? File.ReadAllText(WatchConfig.SharedConfigFilePath)
-        : null;
+    /// <summary>
+    /// Only a user who may write the machine-wide folder gets the machine-wide copy; for others
+    /// WatchConfig skips it without a word, so the tests check it only where it can be written.
+    /// </summary>
+    public static bool CanWriteSharedCopy { get; } = CanWriteIn(WatchConfig.SharedConfigDirectory);
+
+    private readonly string? _sharedBefore = ReadShared();
+    private readonly string[] _sharedFoldersMissing = MissingFolders(WatchConfig.SharedConfigDirectory).ToArray();
 
     public string Root { get; } = Directory.CreateTempSubdirectory("brarevel-watch-test-").FullName;
     public string LogDirectory => Path.Combine(Root, "logs");
@@ -65,10 +70,54 @@ internal sealed class WatchConfigSandbox : IDisposable
     public void Dispose()
     {
         File.Delete(WatchConfig.ConfigFilePath);
-        if (_sharedBefore is null)
-            File.Delete(WatchConfig.SharedConfigFilePath);
-        else
-            File.WriteAllText(WatchConfig.SharedConfigFilePath, _sharedBefore);
+        if (ReadShared() != _sharedBefore)
+        {
+            if (_sharedBefore is null)
+                File.Delete(WatchConfig.SharedConfigFilePath);
+            else
+                File.WriteAllText(WatchConfig.SharedConfigFilePath, _sharedBefore);
+        }
+
+        foreach (var folder in _sharedFoldersMissing.Where(folder => Directory.Exists(folder) && !Directory.EnumerateFileSystemEntries(folder).Any()))
+            Directory.Delete(folder);
         Directory.Delete(Root, recursive: true);
+    }
+
+    private static string? ReadShared()
+    {
+        try
+        {
+            return File.ReadAllText(WatchConfig.SharedConfigFilePath);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// The folder and those of its parents that do not exist yet, deepest first.
+    /// </summary>
+    private static IEnumerable<string> MissingFolders(string folder)
+    {
+        for (; !Directory.Exists(folder); folder = Path.GetDirectoryName(folder)!)
+            yield return folder;
+    }
+
+    private static bool CanWriteIn(string folder)
+    {
+        // Where the folder is not made yet, WatchConfig would make it in the nearest one that is.
+        var existing = Path.GetDirectoryName(MissingFolders(folder).LastOrDefault()) ?? folder;
+        var probe = Path.Combine(existing, $".brarevel-test-{Guid.NewGuid():N}");
+        try
+        {
+            File.WriteAllText(probe, "");
+            File.Delete(probe);
+            return true;
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            return false;
+        }
     }
 }
