@@ -5,7 +5,6 @@ using BrareVel.Api.Controllers;
 using BrareVel.Application.DTOs;
 using BrareVel.Application.Features.AdsPower.Queries;
 using BrareVel.Infrastructure.AdsPower;
-using Xunit;
 
 namespace BrareVel.Tests.Api;
 

@@ -1,6 +1,5 @@
 using System.Net.Http.Json;
 using BrareVel.Application.DTOs;
-using Xunit;
 
 namespace BrareVel.Tests.Api;
 

@@ -2,7 +2,6 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using BrareVel.Application.DTOs;
-using Xunit;
 
 namespace BrareVel.Tests.Api;
 
