@@ -45,12 +45,15 @@ public sealed class HealthMonitoringServiceTests
         using var service = new HealthMonitoringService(TimeSpan.FromMilliseconds(20));
         HealthSnapshot? last = null;
         service.SnapshotChanged += snapshot => last = snapshot;
-        Thread.Sleep(60);
 
-        service.UpdateFromApiStatus(Status(reachable: true, providerConnected: true));
+        // Each status re-checks the heartbeat; they keep coming until the window has passed.
+        var turnedStale = SpinWait.SpinUntil(() =>
+        {
+            service.UpdateFromApiStatus(Status(reachable: true, providerConnected: true));
+            return last?.IsStaleHeartbeat == true;
+        }, TimeSpan.FromSeconds(10));
 
-        Assert.NotNull(last);
-        Assert.True(last.IsStaleHeartbeat);
-        Assert.False(last.IsDegraded);
+        Assert.True(turnedStale);
+        Assert.False(last!.IsDegraded);
     }
 }

@@ -17,8 +17,14 @@ public sealed class MainViewModelTests
         using var sandbox = new WatchConfigSandbox();
         using var vm = new MainViewModel();
         string running = NewJobId(), failed = NewJobId();
-        // Lets the tail note the folder's files first; it reports what is written after that.
-        await Task.Delay(500);
+        // The tail reports only what is written after it has noted the folder's files. The history
+        // loads once, so a line shown after an earlier one was shown came from the tail.
+        foreach (var check in new[] { NewJobId(), NewJobId() })
+            await WaitFor(() =>
+            {
+                sandbox.AppendLog($"Tail check {check}");
+                return vm.FilteredLogLines.FirstOrDefault(line => line.MessageText.Contains(check));
+            });
 
         sandbox.AppendLog(
             $"Job {running} execution started.",
@@ -99,7 +105,7 @@ public sealed class MainViewModelTests
     /// The view model takes its input from background pollers and posts to the UI thread, so the
     /// test runs the dispatcher's queue between looks.
     /// </summary>
-    private static async Task<T> WaitFor<T>(Func<T?> probe) where T : class
+    internal static async Task<T> WaitFor<T>(Func<T?> probe) where T : class
     {
         var until = DateTime.UtcNow.AddSeconds(10);
         while (DateTime.UtcNow < until)
