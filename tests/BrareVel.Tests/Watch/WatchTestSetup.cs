@@ -33,10 +33,10 @@ internal sealed class WatchConfigSandbox : IDisposable
     public const string Collection = "Watch config files";
 
     /// <summary>
-    /// Only a user who may write the machine-wide folder gets the machine-wide copy; for others
-    /// WatchConfig skips it without a word, so the tests check it only where it can be written.
+    /// The machine-wide folder belongs to root; for other users WatchConfig skips the machine-wide
+    /// copy without a word, so the tests check it only as root.
     /// </summary>
-    public static bool CanWriteSharedCopy { get; } = CanWriteIn(WatchConfig.SharedConfigDirectory);
+    public static bool CanWriteSharedCopy => Environment.IsPrivilegedProcess;
 
     private readonly string? _sharedBefore = ReadShared();
     private readonly string[] _sharedFoldersMissing = MissingFolders(WatchConfig.SharedConfigDirectory).ToArray();
@@ -102,22 +102,5 @@ internal sealed class WatchConfigSandbox : IDisposable
     {
         for (; !Directory.Exists(folder); folder = Path.GetDirectoryName(folder)!)
             yield return folder;
-    }
-
-    private static bool CanWriteIn(string folder)
-    {
-        // Where the folder is not made yet, WatchConfig would make it in the nearest one that is.
-        var existing = Path.GetDirectoryName(MissingFolders(folder).LastOrDefault()) ?? folder;
-        var probe = Path.Combine(existing, $".brarevel-test-{Guid.NewGuid():N}");
-        try
-        {
-            File.WriteAllText(probe, "");
-            File.Delete(probe);
-            return true;
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-        {
-            return false;
-        }
     }
 }
