@@ -30,19 +30,11 @@ public sealed class AgentLiveStatePollingServiceTests
               ]
             }
             """);
-        var status = new TaskCompletionSource<AgentApiStatus>();
-        var snapshot = new TaskCompletionSource<JobTrackingSnapshot>();
-        await using var service = new AgentLiveStatePollingService(path);
-        service.StatusChanged += value => status.TrySetResult(value);
-        service.SnapshotChanged += value => snapshot.TrySetResult(value);
+        var (agent, jobs) = await FirstReports(path);
 
-        service.Start();
-
-        var agent = await status.Task.WaitAsync(Wait);
         Assert.True(agent.IsReachable);
         Assert.Equal("1h 30m 4s", agent.UptimeText);
         Assert.Equal(("AdsPower", true, "1.4.2", "Agent running"), (agent.ProviderLabel, agent.BrowserProviderConnected, agent.Version, agent.AgentMessage));
-        var jobs = await snapshot.Task.WaitAsync(Wait);
         Assert.False(jobs.IsDegraded);
         var job = Assert.Single(jobs.Jobs);
         Assert.Equal(("Running", 5, 2, (TimeSpan?)null), (job.Status, job.TotalFacebookGroups, job.CompletedFacebookGroups, job.Duration));
