@@ -2,8 +2,7 @@ namespace BrareVel.Application.DTOs;
 
 /// <summary>
 /// One profile as the Watch shows it: identity, what it may do now, its cooldowns and blocks, and
-/// its recent activity. Served by the API's operations snapshot and written by the agent into its
-/// live-state file.
+/// its recent activity. Served by the API's operations snapshot.
 /// </summary>
 public sealed class AgentProfileLiveStateDto
 {
