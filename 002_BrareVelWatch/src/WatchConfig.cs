@@ -272,6 +272,14 @@ public sealed class WatchConfig
                 Directory.CreateDirectory(directory);
             }
 
+            // The file holds API and agent keys, so on Unix only its owner may read it; the mode is
+            // set before the keys are written.
+            if (!OperatingSystem.IsWindows())
+            {
+                File.AppendAllText(path, "");
+                File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite);
+            }
+
             File.WriteAllText(path, json);
         }
         catch

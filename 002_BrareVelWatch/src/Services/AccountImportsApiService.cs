@@ -80,6 +80,10 @@ public sealed class AccountImportsApiService : IDisposable
                 response.AccountImports,
                 null));
         }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
+        {
+            throw;
+        }
         catch (Exception ex)
         {
             SnapshotUpdated?.Invoke(new AccountImportsSnapshot(

@@ -78,6 +78,13 @@ public sealed class LogTailService(string logDirectory) : ILogTailSource, IDispo
             }
 
             using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            // A file truncated or rotated in place is shorter than its offset; it is read again
+            // from its start.
+            if (stream.Length < position)
+            {
+                position = 0;
+            }
+
             if (stream.Length <= position)
             {
                 return;
@@ -93,6 +100,16 @@ public sealed class LogTailService(string logDirectory) : ILogTailSource, IDispo
                 lines.Add(line);
             }
 
+            // A last line with no newline yet is still being written, so it is left for a later
+            // poll, which reads it whole.
+            var end = stream.Position;
+            stream.Seek(end - 1, SeekOrigin.Begin);
+            if (stream.ReadByte() != '\n')
+            {
+                end -= reader.CurrentEncoding.GetByteCount(lines[^1]);
+                lines.RemoveAt(lines.Count - 1);
+            }
+
             // The offset is saved only after every line is raised. A failure before then leaves
             // the old offset, and the same lines are read again on the next poll.
             foreach (var line in lines)
@@ -100,7 +117,7 @@ public sealed class LogTailService(string logDirectory) : ILogTailSource, IDispo
                 LineReceived?.Invoke(line);
             }
 
-            _positions[path] = stream.Position;
+            _positions[path] = end;
         }
         catch
         {

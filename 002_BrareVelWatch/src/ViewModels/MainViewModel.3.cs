@@ -305,7 +305,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             // This fallback measures only this process, averaged over its whole lifetime and
             // spread across all cores. For example, 2000 ms of CPU on 4 cores over 10000 ms gives
             // 5%.
-            var currentProcess = Process.GetCurrentProcess();
+            using var currentProcess = Process.GetCurrentProcess();
             var elapsedMs = Math.Max(1, (DateTime.UtcNow - currentProcess.StartTime.ToUniversalTime()).TotalMilliseconds);
             return Math.Clamp(currentProcess.TotalProcessorTime.TotalMilliseconds / Math.Max(1, Environment.ProcessorCount) / elapsedMs * 100.0, 0, 100);
         }

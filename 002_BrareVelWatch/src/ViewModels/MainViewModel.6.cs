@@ -353,8 +353,9 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         else
         {
             // Start runs only if stop reported success, so a failed stop leaves the service
-            // untouched.
-            restarted = await TryRunProcess("sc", "stop brarevel-agent", admin: true);
+            // untouched. net stop, unlike sc stop, returns once the service has stopped, so start
+            // does not find it still stopping.
+            restarted = await TryRunProcess("net", "stop brarevel-agent", admin: true);
             if (restarted)
             {
                 restarted = await TryRunProcess("sc", "start brarevel-agent", admin: true);
@@ -474,9 +475,14 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         {
             try
             {
-                // The first check comes after one second. Together with the 29-second wait below,
-                // the total is the 30 seconds named in the timeout text.
+                // The first check comes after one second, then one each second until the agent
+                // picks the request up or the 30 seconds named in the timeout text have passed.
                 await Task.Delay(TimeSpan.FromSeconds(1));
+                for (var waited = 1; waited < 30 && File.Exists(requestPath); waited++)
+                {
+                    await Task.Delay(TimeSpan.FromSeconds(1));
+                }
+
                 if (!File.Exists(requestPath))
                 {
                     await Dispatcher.UIThread.InvokeAsync(() =>
@@ -490,7 +496,6 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                     return;
                 }
 
-                await Task.Delay(TimeSpan.FromSeconds(29));
                 // Status updates, UpdateDoctor and the dialog must run on the UI thread, so they
                 // go through the dispatcher.
                 await Dispatcher.UIThread.InvokeAsync(async () =>

@@ -99,6 +99,23 @@ public sealed class MainViewModelTests
         Assert.All(vm.Profiles, row => Assert.Equal("blocked", row.PostCapabilityState));
     }
 
+    [AvaloniaFact]
+    public async Task A_reset_rotation_the_agent_takes_up_after_the_first_check_is_reported_completed()
+    {
+        using var sandbox = new WatchConfigSandbox();
+        using var vm = new MainViewModel();
+        await vm.ResetRotationCommand.ExecuteAsync(null);
+        var request = Directory.GetFiles(sandbox.ControlDirectory).Single();
+
+        // The Watch first looks one second after queuing; the agent carries the request out and
+        // deletes it a second later.
+        await Task.Delay(TimeSpan.FromSeconds(2));
+        File.Delete(request);
+
+        await WaitFor(() => vm.MaintenanceStatus == "Rotation reset completed." ? vm : null);
+        Assert.False(vm.IsResetRotationQueued);
+    }
+
     private static string NewJobId() => Guid.NewGuid().ToString();
 
     /// <summary>

@@ -17,8 +17,14 @@ public sealed class WatchConfigTests
         if (OperatingSystem.IsLinux())
             Assert.Equal("/var/log/brarevel-agent", config.LogDirectory);
         Assert.Contains("\"apiBase\": \"http://localhost:47800\"", File.ReadAllText(WatchConfig.ConfigFilePath));
+        // The file holds the keys, so other users may not read it.
+        if (!OperatingSystem.IsWindows())
+            Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(WatchConfig.ConfigFilePath));
         if (WatchConfigSandbox.CanWriteSharedCopy)
+        {
             Assert.Equal(File.ReadAllText(WatchConfig.ConfigFilePath), File.ReadAllText(WatchConfig.SharedConfigFilePath));
+            Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(WatchConfig.SharedConfigFilePath));
+        }
     }
 
     [Fact]
