@@ -43,7 +43,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     /// <summary>
     /// JobId always comes from primary. StartedAt keeps the earlier of the two. Duration and every
     /// nullable number or time take secondary when it has a value, so later data overrides. Text
-    /// fields go through FirstNonEmpty with primary listed before secondary.
+    /// fields go through PreferSecondNonEmpty with primary listed before secondary.
     /// </summary>
     private static JobSummaryEntry MergeJobEntries(JobSummaryEntry primary, JobSummaryEntry secondary)
     {
@@ -52,18 +52,18 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
         return new JobSummaryEntry(
             JobId: primary.JobId,
-            JobType: FirstNonEmpty(primary.JobType, secondary.JobType, "Facebook post"),
-            Status: FirstNonEmpty(primary.Status, secondary.Status, "unknown"),
+            JobType: PreferSecondNonEmpty(primary.JobType, secondary.JobType, "Facebook post"),
+            Status: PreferSecondNonEmpty(primary.Status, secondary.Status, "unknown"),
             StartedAt: primary.StartedAt <= secondary.StartedAt ? primary.StartedAt : secondary.StartedAt,
             Duration: secondary.Duration ?? primary.Duration,
             LastProgressAt: PickDateTime(primary.LastProgressAt, secondary.LastProgressAt),
-            LastProgressStage: FirstNonEmpty(primary.LastProgressStage, secondary.LastProgressStage),
-            LastProgressMessage: FirstNonEmpty(primary.LastProgressMessage, secondary.LastProgressMessage),
+            LastProgressStage: PreferSecondNonEmpty(primary.LastProgressStage, secondary.LastProgressStage),
+            LastProgressMessage: PreferSecondNonEmpty(primary.LastProgressMessage, secondary.LastProgressMessage),
             TotalFacebookGroups: PickInt(primary.TotalFacebookGroups, secondary.TotalFacebookGroups),
             CompletedFacebookGroups: PickInt(primary.CompletedFacebookGroups, secondary.CompletedFacebookGroups),
             CurrentFacebookGroupIndex: PickInt(primary.CurrentFacebookGroupIndex, secondary.CurrentFacebookGroupIndex),
-            CurrentFacebookGroupUrl: FirstNonEmpty(primary.CurrentFacebookGroupUrl, secondary.CurrentFacebookGroupUrl),
-            CurrentAdsPowerGroupName: FirstNonEmpty(primary.CurrentAdsPowerGroupName, secondary.CurrentAdsPowerGroupName));
+            CurrentFacebookGroupUrl: PreferSecondNonEmpty(primary.CurrentFacebookGroupUrl, secondary.CurrentFacebookGroupUrl),
+            CurrentAdsPowerGroupName: PreferSecondNonEmpty(primary.CurrentAdsPowerGroupName, secondary.CurrentAdsPowerGroupName));
     }
 
     private void OnJobsUpdated(IReadOnlyList<JobSummaryEntry> jobs)

@@ -24,7 +24,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     /// The second value wins unless it is blank or "unknown" in any case. The first is only checked
     /// for blank, so ("a", "unknown") gives "a" and ("", "") gives the fallback.
     /// </summary>
-    internal static string FirstNonEmpty(string first, string second, string fallback = "")
+    internal static string PreferSecondNonEmpty(string first, string second, string fallback = "")
     {
         if (!string.IsNullOrWhiteSpace(second) && !string.Equals(second, "unknown", StringComparison.OrdinalIgnoreCase))
         {
@@ -47,7 +47,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
     private sealed record CommandRunResult(bool Success, string Details);
 
-    private sealed class RunningJobDto
+    private sealed class JobStatusDto
     {
         [System.Text.Json.Serialization.JsonPropertyName("status")]
         public string? Status { get; set; }
@@ -98,7 +98,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         public string? CurrentAdsPowerGroupName { get; set; }
     }
 
-    private void OnSettingsReloadIntervalElapsed(object? sender, EventArgs e)
+    private void OnClockIntervalElapsed(object? sender, EventArgs e)
     {
         RefreshHourLabels();
     }

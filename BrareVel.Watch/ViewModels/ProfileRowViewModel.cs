@@ -264,10 +264,10 @@ public sealed class ProfileRowVm
         // bare root shows just the host.
         if (Uri.TryCreate(value, UriKind.Absolute, out var uri))
         {
-            var segments = uri.AbsolutePath.Trim('/');
-            return string.IsNullOrWhiteSpace(segments)
+            var path = uri.AbsolutePath.Trim('/');
+            return string.IsNullOrWhiteSpace(path)
                 ? uri.Host
-                : $"{uri.Host}/{segments}";
+                : $"{uri.Host}/{path}";
         }
 
         return value.Trim();
