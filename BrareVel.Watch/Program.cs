@@ -12,10 +12,10 @@ internal sealed class Program
         // Checked only as the first argument; prints and exits without starting the UI.
         if (args.Length > 0 && args[0] == "--version")
         {
-            var v = Assembly.GetExecutingAssembly().GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion
+            var version = Assembly.GetExecutingAssembly().GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion
                 ?? Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "unknown";
             // Drops build metadata after the first '+', so "X+Y" prints as "X".
-            Console.WriteLine(v.Split('+')[0]);
+            Console.WriteLine(version.Split('+')[0]);
             return;
         }
         BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);

@@ -71,7 +71,7 @@ public sealed class WatchConfig
                 // changed sits on the right of || so every repair still runs after an earlier one
                 // reports a change.
                 changed = RepairKnownApiBasePortMixup(config) || changed;
-                changed = RepairAgentConfigPath(config) || changed;
+                changed = RepairConfigPaths(config) || changed;
                 // Only on Linux is the /opt log folder moved to /var/log; elsewhere the stored
                 // value is kept.
                 if (OperatingSystem.IsLinux()
@@ -219,7 +219,7 @@ public sealed class WatchConfig
             || uri.Host.Contains("adspower", StringComparison.OrdinalIgnoreCase);
     }
 
-    private static bool RepairAgentConfigPath(WatchConfig config)
+    private static bool RepairConfigPaths(WatchConfig config)
     {
         var changed = false;
         var defaultApiConfigPath = DefaultApiConfigPath();

@@ -69,11 +69,11 @@ public sealed class DesktopIntegrationService
             return null;
         }
 
-        var entryAssembly = Assembly.GetEntryAssembly()?.Location;
+        var entryAssemblyPath = Assembly.GetEntryAssembly()?.Location;
         var isDotnetHost = string.Equals(Path.GetFileNameWithoutExtension(processPath), "dotnet", StringComparison.Ordinal);
-        if (isDotnetHost && !string.IsNullOrWhiteSpace(entryAssembly))
+        if (isDotnetHost && !string.IsNullOrWhiteSpace(entryAssemblyPath))
         {
-            return Quote(processPath) + " " + Quote(entryAssembly);
+            return Quote(processPath) + " " + Quote(entryAssemblyPath);
         }
 
         return Quote(processPath);

@@ -136,7 +136,7 @@ public sealed record LogLine(
         }
 
         var messageWithoutTimestamp = match.Groups["message"].Value;
-        var metadata2 = ExtractMetadata(messageWithoutTimestamp);
+        var levelOnlyMetadata = ExtractMetadata(messageWithoutTimestamp);
 
         return new LogLine(
             DateTime.UtcNow,
@@ -144,7 +144,7 @@ public sealed record LogLine(
             "raw",
             NormalizeMessage(messageWithoutTimestamp),
             messageWithoutTimestamp,
-            metadata2);
+            levelOnlyMetadata);
     }
 
     /// <summary>
