@@ -12,7 +12,7 @@ public sealed class WatchConfig
 {
     private const string DefaultApiBase = "http://localhost:47800";
 
-    [JsonPropertyName("apiBase")]     public string ApiBase     { get; set; } = "http://localhost:47800";
+    [JsonPropertyName("apiBase")]     public string ApiBase     { get; set; } = DefaultApiBase;
     [JsonPropertyName("apiKey")]      public string ApiKey      { get; set; } = "";
     [JsonPropertyName("apiConfigPath")] public string ApiConfigPath { get; set; } = DefaultApiConfigPath();
     [JsonPropertyName("agentKey")]    public string AgentKey    { get; set; } = "";

@@ -38,7 +38,7 @@ public class StatusController : ControllerBase
     }
 
     [HttpGet]
-    [ProducesResponseType(typeof(SystemStatusResponse), 200)]
+    [ProducesResponseType(typeof(SystemStatusResponse), StatusCodes.Status200OK)]
     public async Task<IActionResult> GetStatus(CancellationToken ct)
     {
         var now    = DateTime.UtcNow;
@@ -118,7 +118,7 @@ public class StatusController : ControllerBase
 
     /// <summary>Lightweight endpoint to check AdsPower connectivity with response time.</summary>
     [HttpGet("adspower")]
-    [ProducesResponseType(typeof(AdsPowerDetailedStatus), 200)]
+    [ProducesResponseType(typeof(AdsPowerDetailedStatus), StatusCodes.Status200OK)]
     public async Task<IActionResult> GetAdsPowerStatus(CancellationToken ct)
     {
         // On failure, the latency is the time until the exception, so a timeout shows as a large
